@@ -14,7 +14,7 @@ public static class EmbeddedTrustedKeyStore
     /// Web defaults expect camelCase names such as schemaVersion. Duplicate or unknown properties
     /// and case mismatches are rejected.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new(
+    internal static readonly JsonSerializerOptions JsonOptions = new(
         JsonSerializerDefaults.Web)
     {
         AllowDuplicateProperties = false,

@@ -93,7 +93,7 @@ public sealed class BootstrapperInstallationService
             // The backup is deleted only after every step succeeded.
             DeleteIfPresent(backupPath);
             var disposition = request.LaunchAfterInstallation
-                ? BootstrapperInstallDisposition.StartedInstalledModule
+                ? BootstrapperInstallDisposition.InstalledAndRelaunched
                 : BootstrapperInstallDisposition.ReadyToContinue;
             return new BootstrapperInstallResult(disposition, installedPath);
         }

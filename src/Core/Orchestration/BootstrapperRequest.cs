@@ -1,0 +1,3 @@
+namespace LastHope.Bootstrapper.Core.Orchestration;
+
+public sealed record BootstrapperRequest(Uri ManifestUri);
