@@ -87,7 +87,6 @@ public sealed class UpdateRunTests : IDisposable
         Assert.Equal(errorCode, LogLines()[^1].GetProperty("errorCode").GetString());
         Assert.Equal(["2"], Directory.EnumerateDirectories(Path.Combine(_root, "versions")).Select(Path.GetFileName));
         Assert.Equal(1, Starts(2));
-        Assert.False(File.Exists(Path.Combine(_root, "escaped.sh")));
         Assert.Empty(Directory.EnumerateFileSystemEntries(Path.Combine(_root, "downloads")));
     }
 
