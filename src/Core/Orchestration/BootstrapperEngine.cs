@@ -118,12 +118,9 @@ public sealed class BootstrapperEngine
                 .TryStartAsync(versionDirectory, manifest.EntryPoint, _policy.LaunchProbe, cancellationToken)
                 .ConfigureAwait(false))
             {
-                // The state moves only once the new version runs. The launcher already runs, so
-                // the record of it is not given up halfway for a late cancellation.
+                // The state moves only once the new version runs.
                 await _currentStore
-                    .WriteAsync(
-                        new InstalledVersion(manifest.Sequence, manifest.Id, manifest.EntryPoint),
-                        CancellationToken.None)
+                    .WriteAsync(new InstalledVersion(manifest.Sequence, manifest.Id, manifest.EntryPoint))
                     .ConfigureAwait(false);
                 return Result(
                     current is null ? BootstrapperOutcome.Installed : BootstrapperOutcome.Updated,

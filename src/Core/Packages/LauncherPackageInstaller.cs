@@ -123,12 +123,14 @@ public sealed class LauncherPackageInstaller
                 }
 
                 // Folder entries have an empty name.
-                _ = Directory.CreateDirectory(
-                    entry.Name.Length == 0 ? destination : Path.GetDirectoryName(destination)!);
-                if (entry.Name.Length > 0)
+                if (entry.Name.Length == 0)
                 {
-                    entry.ExtractToFile(destination, overwrite: false);
+                    _ = Directory.CreateDirectory(destination);
+                    continue;
                 }
+
+                _ = Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                entry.ExtractToFile(destination, overwrite: false);
             }
         }
         catch (InvalidDataException)

@@ -41,9 +41,10 @@ public sealed class JsonCurrentVersionStore
 
     /// <summary>
     /// The state is written to a temporary file and moved over the old one, so a crash leaves
-    /// either the previous version or the new one, never half a file.
+    /// either the previous version or the new one, never half a file. It takes no token: it is
+    /// written once the launcher already runs, and a late cancellation must not drop that record.
     /// </summary>
-    public async Task WriteAsync(InstalledVersion version, CancellationToken cancellationToken)
+    public async Task WriteAsync(InstalledVersion version)
     {
         var directory = Path.GetDirectoryName(_paths.CurrentStateFile)!;
         _ = Directory.CreateDirectory(directory);
@@ -58,8 +59,7 @@ public sealed class JsonCurrentVersionStore
                 bufferSize: 4096,
                 FileOptions.Asynchronous))
             {
-                await JsonSerializer.SerializeAsync(stream, version, JsonOptions, cancellationToken)
-                    .ConfigureAwait(false);
+                await JsonSerializer.SerializeAsync(stream, version, JsonOptions).ConfigureAwait(false);
                 stream.Flush(flushToDisk: true);
             }
 
