@@ -75,9 +75,9 @@ internal static class Program
             options.RootDirectory);
         // Run blocks until the window closes, and OnMainWindowClose ends the dispatcher loop at
         // that point.
-        _ = new System.Windows.Application
+        _ = new Application
         {
-            ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose,
+            ShutdownMode = ShutdownMode.OnMainWindowClose,
         }.Run(window);
 
         // Nothing is launched if the window closed before installation finished or the launch box
@@ -95,7 +95,7 @@ internal static class Program
             return 0;
         }
         catch (Exception exception) when (
-            exception is System.IO.IOException or InvalidOperationException)
+            exception is IOException or InvalidOperationException)
         {
             _ = MessageBox.Show(
                 "Лаунчер установлен, но его не удалось открыть. Запустите ярлык Last Hope Launcher вручную.",
