@@ -151,12 +151,12 @@ internal static class Program
         }
         catch (OperationCanceledException)
         {
-            // Any InvalidDataException from the run is reported as invalid embedded keys
-            // (LH-UPD-003).
             result = Fatal("LH-UPD-014", "The bootstrapper operation was cancelled.");
         }
         catch (InvalidDataException)
         {
+            // Any InvalidDataException from the run is reported as invalid embedded keys
+            // (LH-UPD-003).
             result = Fatal(
                 "LH-UPD-003",
                 "The embedded public verification keys are invalid.");
